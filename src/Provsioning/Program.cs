@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using CmdLineLib;
@@ -15,8 +16,6 @@ namespace Provsioning
         [CmdLineMethod("deploy")]
         public static void Deploy(string config, bool skipInject, bool skipUpload, bool force, bool skipFilenameValidation, bool quiet, bool enterKey)
         {
-            // Quiet only ever switches logging off. Main has already set it to true before any
-            // command runs, so passing false does not turn logging back on.
             if (quiet)
             {
                 LogManager.Quiet = true;
@@ -65,7 +64,20 @@ namespace Provsioning
         [CmdLineMethod("init")]
         public static void Init(string config, string packageFolder, bool site, string username, string password, string domain)
         {
-            Console.WriteLine("\n\n\n\nNOT IMPLEMENTED\n\n\n");
+            var pc = new PackageConfiguration()
+            {
+                Name = new DirectoryInfo(packageFolder).Name,
+                TargetSite = new PackageConfigurationTargetSite() { Domain = domain, Password = password, Url = "", Username = username },
+                SourceRootPath = packageFolder,
+                Injection = new List<PackageConfigurationInjectionElement>()
+                {
+                    new PackageConfigurationInjectionElement() { SiteCollection = site, Scripts = new List<PackageConfiguationInjectionScript>() }
+                }
+            };
+            if (config.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
+                pc.SaveJSON(config);
+            else
+                pc.SaveXML(config);
 
 
         }
@@ -75,9 +87,6 @@ namespace Provsioning
 
         static void Main(string[] args)
         {
-
-            // Logging is quiet for every command, whatever its quiet argument says.
-            LogManager.Quiet = true;
             // config2 is built but never read; the commands load their configuration from the
             // config path instead.
             var config2 = new PackageConfiguration()
@@ -163,24 +172,21 @@ namespace Provsioning
                 {
                     if (!skipUpload)
                     {
-                        // Files are synced before scripts are injected. The first argument is
-                        // always false here, for both deploy and preview.
-                        pm.SyncFiles(false, skipFilenameValidation, preview);
+                        // Files are synced before scripts are injected.
+                        pm.SyncFiles(force, skipFilenameValidation, preview);
                     }
                     else
                     {
-                        // Console.Write adds no newline, so the next message continues on the same
-                        // line.
-                        Console.Write(string.Format(@"sp-fenvevan> Skipping FileSync operations (/skipUpload)"));
+                        Console.WriteLine(string.Format(@"sp-fenvevan> Skipping FileSync operations (/skipUpload)"));
                     }
 
                     if (!skipInject)
                     {
-                        pm.InjectFiles(false, preview);
+                        pm.InjectFiles(force, preview);
                     }
                     else
                     {
-                        Console.Write(string.Format(@"sp-fenvevan> Skipping CustomAction operations (/skipInject)"));
+                        Console.WriteLine(string.Format(@"sp-fenvevan> Skipping CustomAction operations (/skipInject)"));
 
                     }
 
@@ -210,31 +216,31 @@ namespace Provsioning
                 {
                     // Preview lists by type, deletions first, then uploads, injections and removed
                     // injections, rather than in the order the operations were recorded.
-                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.Delete))
+                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.FileDelete))
                     {
                         block.Info("sp-fenvevan> DELETE file " + i.FileName);
                     }
 
-                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.Update))
+                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.FileUpload))
                     {
                         block.Info("`UPLOAD` file " + i.FileName + " " + i.Message + " to '" + i.SiteName + "'");
                     }
-                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.Inject))
+                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.CreateCustomAction))
                     {
                         block.Info("«INJECT« script " + i.FileName + " on " + i.SiteName + " " + i.Message);
                     }
 
-                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.Uninject))
+                    foreach (var i in ops.Where(x => x.Type == PackageOperation.Types.RemoveCustomAction))
                     {
                         block.Info("«UNINJECT« script " + i.FileName + " " + i.SiteName + " " + i.Message);
                     }
                 }
             }
 
-            var total = ops.Count(c => c.Type == PackageOperation.Types.Update);
-            var totalDel = ops.Count(c => c.Type == PackageOperation.Types.Delete);
-            var totalInj = ops.Count(c => c.Type == PackageOperation.Types.Inject);
-            var totalRemoveInj = ops.Count(c => c.Type == PackageOperation.Types.Uninject);
+            var total = ops.Count(c => c.Type == PackageOperation.Types.FileUpload);
+            var totalDel = ops.Count(c => c.Type == PackageOperation.Types.FileDelete);
+            var totalInj = ops.Count(c => c.Type == PackageOperation.Types.CreateCustomAction);
+            var totalRemoveInj = ops.Count(c => c.Type == PackageOperation.Types.RemoveCustomAction);
 
             Console.WriteLine();
             Console.WriteLine();
@@ -244,7 +250,7 @@ namespace Provsioning
             // The label reads "Deploy" for every non-preview run, including uninstall. The query
             // count comes from a static total on SharePointManager, not from this package's
             // operations.
-            Console.Write(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), total, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed.ToString()));
+            Console.WriteLine(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), total, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed.ToString()));
         }
     }
 }

@@ -90,10 +90,6 @@ namespace SP.Fenvevan.Cmd
             string format
             )
         {
-            var pc = PackageConfiguration.Load(config);
-
-            // Validation happens after Load, so a bad or empty config path fails inside Load
-            // before these checks can report it.
             if (format != "xml" && format != "json")
                 throw new SPFenvevanException("/format must be xml or json");
             
@@ -103,6 +99,7 @@ namespace SP.Fenvevan.Cmd
             if (String.IsNullOrEmpty(config))
                 throw new SPFenvevanException("/config must be specified");
 
+            var pc = PackageConfiguration.Load(config);
             if (format == "xml")
                 pc.SaveXML(filename);
             else
@@ -123,7 +120,7 @@ namespace SP.Fenvevan.Cmd
                 var target = NLog.LogManager.Configuration.AllTargets.FirstOrDefault(t => t.Name == "FileTarget") as NLog.Targets.FileTarget;
                 if (target != null)
                 {
-                    target.FileName = Filename;
+                    target.FileName = System.IO.Path.GetFullPath(Filename);
                     // The target is also attached to all levels for every logger, so trace output
                     // lands in the file even if the configured rules filter it out.
                     NLog.LogManager.Configuration.AddRuleForAllLevels(target, "*");
@@ -245,12 +242,9 @@ namespace SP.Fenvevan.Cmd
 
                 var mgr = new PackageManager(pc);
                 mgr.Preview = preview;
-                // SoothingMs is assigned only after Uninstall has already run, so the soothing
-                // value has no effect on the uninstall itself, unlike the other commands, which
-                // set it before working.
-                mgr.Uninstall(preview, purge);
                 if (soothing > 0)
                     mgr.SoothingMs = soothing;
+                mgr.Uninstall(preview, purge);
 
                 WriteOperationSummary(sw, preview, mgr.GetOperations());
             }

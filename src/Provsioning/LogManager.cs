@@ -1,0 +1,36 @@
+using System;
+using System.Diagnostics;
+
+namespace Provsioning
+{
+    public static class LogManager
+    {
+        public static bool Quiet;
+    }
+
+    /// <summary>
+    /// Writes a line when opened, its Info lines, and a closing line with the elapsed time when
+    /// disposed; nothing while LogManager.Quiet.
+    /// </summary>
+    public class LogBlock : IDisposable
+    {
+        readonly string name;
+        readonly Stopwatch sw = Stopwatch.StartNew();
+
+        public LogBlock(string name)
+        {
+            this.name = name;
+            Write(">>> " + name);
+        }
+
+        public void Info(string message) => Write("    " + message);
+
+        public void Dispose() => Write("<<< " + name + " (" + sw.Elapsed + ")");
+
+        static void Write(string line)
+        {
+            if (!LogManager.Quiet)
+                Console.WriteLine(line);
+        }
+    }
+}
