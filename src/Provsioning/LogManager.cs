@@ -8,10 +8,6 @@ namespace Provsioning
         public static bool Quiet;
     }
 
-    /// <summary>
-    /// Writes a line when opened, its Info lines, and a closing line with the elapsed time when
-    /// disposed; nothing while LogManager.Quiet.
-    /// </summary>
     public class LogBlock : IDisposable
     {
         readonly string name;

@@ -24,7 +24,7 @@ namespace Microsoft.SharePoint.Client
         internal virtual void Refresh() { }
     }
 
-    public class ClientContext : IDisposable
+    public class ClientContext
     {
         readonly List<Action> pending = new List<Action>();
         readonly string sitePath;
@@ -53,8 +53,6 @@ namespace Microsoft.SharePoint.Client
             foreach (var action in todo)
                 action();
         }
-
-        public void Dispose() { }
 
         internal void Queue(Action action) => pending.Add(action);
 
@@ -128,7 +126,6 @@ namespace Microsoft.SharePoint.Client
     {
         public string Url { get; set; }
         public byte[] Content { get; set; }
-        public bool Overwrite { get; set; }
     }
 
     public class FileCollection : ClientObject
@@ -144,8 +141,6 @@ namespace Microsoft.SharePoint.Client
             {
                 if (!Directory.Exists(Path.GetDirectoryName(file.Path)))
                     throw new IOException("Folder not found: " + folderUrl);
-                if (System.IO.File.Exists(file.Path) && !info.Overwrite)
-                    throw new IOException("A file with the name " + info.Url + " already exists");
                 System.IO.File.WriteAllBytes(file.Path, info.Content);
             });
             return file;

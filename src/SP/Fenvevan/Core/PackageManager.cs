@@ -9,10 +9,7 @@ using Types = SP.Fenvevan.Core.Models.PackageOperation.Types;
 
 namespace SP.Fenvevan.Core
 {
-    /// <summary>
-    /// Brings a site in line with a package: each change is recorded as a PackageOperation and, unless
-    /// previewing, carried out through SharePointManager.
-    /// </summary>
+    // Each change is recorded as a PackageOperation and, unless previewing, made through SharePointManager.
     public class PackageManager
     {
         static readonly Logger logger = LogManager.GetCurrentClassLogger();

@@ -8,10 +8,7 @@ using SP.Fenvevan.Core.Models;
 
 namespace SP.Fenvevan.Core
 {
-    /// <summary>
-    /// The one way to the site: every query goes through ExecuteQuery, which counts it and then waits
-    /// SoothingMs so as not to flood the server.
-    /// </summary>
+    // Every query goes through ExecuteQuery, which counts it and then waits SoothingMs.
     public class SharePointManager
     {
         static int totalQueries;
@@ -28,7 +25,7 @@ namespace SP.Fenvevan.Core
 
         public static int GetTotalQueries() => totalQueries;
 
-        /// <summary>The file at a path under the web, or null when the site lacks it.</summary>
+        // The file at a path under the web, or null when the site lacks it.
         public File GetFile(string name)
         {
             var file = context.Web.GetFileByServerRelativeUrl(ServerRelativeUrl(name));
@@ -43,7 +40,7 @@ namespace SP.Fenvevan.Core
             var folder = context.Web.ServerRelativeUrl;
             foreach (var part in parts.Take(parts.Length - 1))
                 context.Web.Folders.Add(folder += "/" + part);
-            var info = new FileCreationInformation { Url = parts.Last(), Content = System.IO.File.ReadAllBytes(localPath), Overwrite = true };
+            var info = new FileCreationInformation { Url = parts.Last(), Content = System.IO.File.ReadAllBytes(localPath) };
             context.Web.GetFolderByServerRelativeUrl(folder).Files.Add(info);
             ExecuteQuery();
         }
