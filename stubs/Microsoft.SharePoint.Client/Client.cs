@@ -35,8 +35,9 @@ namespace Microsoft.SharePoint.Client
             var root = Environment.GetEnvironmentVariable("SP_STANDIN_ROOT");
             if (string.IsNullOrEmpty(root))
                 root = Path.Combine(Path.GetTempPath(), "sp-standin");
-            sitePath = Path.Combine(root, uri.Host + uri.AbsolutePath.TrimEnd('/'));
-            Web = new Web(this, uri.AbsolutePath.TrimEnd('/'));
+            var path = uri.AbsolutePath.TrimEnd('/');
+            sitePath = Path.Combine(root, uri.Host + path);
+            Web = new Web(this, path);
             Site = new Site(this);
         }
 
@@ -44,7 +45,7 @@ namespace Microsoft.SharePoint.Client
         public Web Web { get; }
         public Site Site { get; }
 
-        public void Load<T>(T clientObject) where T : ClientObject => pending.Add(clientObject.Refresh);
+        public void Load<T>(T clientObject) where T : ClientObject => Queue(clientObject.Refresh);
 
         public void ExecuteQuery()
         {

@@ -116,9 +116,13 @@ namespace SP.Fenvevan.Core
             System.IO.File.WriteAllLines(filename, operations.Select(o => String.Join("\t", o.Type, o.SiteName, o.FileName, o.Message)));
         }
 
-        List<string> PackageFiles() => Directory.GetFiles(SourceRoot, "*", SearchOption.AllDirectories)
-            .Select(f => f.Substring(SourceRoot.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/'))
-            .OrderBy(n => n, StringComparer.Ordinal).ToList();
+        List<string> PackageFiles()
+        {
+            var root = SourceRoot;
+            return Directory.GetFiles(root, "*", SearchOption.AllDirectories)
+                .Select(f => f.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/'))
+                .OrderBy(n => n, StringComparer.Ordinal).ToList();
+        }
 
         List<UserCustomAction> PackageActions(bool siteCollection) =>
             Site.GetCustomActions(siteCollection).Where(a => a.Name == config.Name && a.Location == "ScriptLink").ToList();
