@@ -75,7 +75,9 @@ namespace SP.Fenvevan.Tests
             Assert.Contains("ScriptLink", p.Actions());
             Assert.True(File.Exists(p.Site("SiteAssets/js/app.js")));
 
-            Assert.Contains("1 CustomActions removed", p.Cmd("uninstall", "/config=package.json").Output);
+            var output = p.Cmd("uninstall", "/config=package.json", "/soothing=500").Output;
+            Assert.Contains("1 CustomActions removed", output);
+            Assert.Matches(@"completed after 00:00:0[1-9]", output);
             Assert.DoesNotContain("ScriptLink", p.Actions());
             Assert.True(File.Exists(p.Site("SiteAssets/js/app.js")));
 
