@@ -100,6 +100,9 @@ namespace SP.Fenvevan.Cmd
                 throw new SPFenvevanException("/config must be specified");
 
             var pc = PackageConfiguration.Load(config);
+            if (pc == null)
+                throw new SPFenvevanException("/config could not be loaded");
+
             if (format == "xml")
                 pc.SaveXML(filename);
             else
