@@ -328,9 +328,7 @@ namespace SP.Fenvevan.Cmd
         private static void WriteOperationSummary(Stopwatch sw, bool preview, List<PackageOperation> ops)
         {
             int uploads = ops.Count(c => c.Type == PackageOperation.Types.FileUpload);
-            // This counts FileDelete operations despite the variable name, and the summary reports
-            // them as deleted files.
-            int skipUploads = ops.Count(c => c.Type == PackageOperation.Types.FileDelete);
+            int deletes = ops.Count(c => c.Type == PackageOperation.Types.FileDelete);
             int createCAs = ops.Count(c => c.Type == PackageOperation.Types.CreateCustomAction);
             int removeCAs = ops.Count(c => c.Type == PackageOperation.Types.RemoveCustomAction);
             int enableFeatures = ops.Count(c => c.Type == PackageOperation.Types.EnableFeature);
@@ -339,8 +337,8 @@ namespace SP.Fenvevan.Cmd
             List<String> opSummary = new List<string>();
             if (uploads > 0)
                 opSummary.Add($"{uploads} files uploaded");
-            if (skipUploads > 0)
-                opSummary.Add($"{skipUploads} files deleted");
+            if (deletes > 0)
+                opSummary.Add($"{deletes} files deleted");
 
             if (createCAs > 0)
                 opSummary.Add($"{createCAs} CustomActions created");
