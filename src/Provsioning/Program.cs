@@ -237,7 +237,7 @@ namespace Provsioning
                 }
             }
 
-            var total = ops.Count(c => c.Type == PackageOperation.Types.FileUpload);
+            var totalUploads = ops.Count(c => c.Type == PackageOperation.Types.FileUpload);
             var totalDel = ops.Count(c => c.Type == PackageOperation.Types.FileDelete);
             var totalInj = ops.Count(c => c.Type == PackageOperation.Types.CreateCustomAction);
             var totalRemoveInj = ops.Count(c => c.Type == PackageOperation.Types.RemoveCustomAction);
@@ -250,7 +250,7 @@ namespace Provsioning
             // The label reads "Deploy" for every non-preview run, including uninstall. The query
             // count comes from a static total on SharePointManager, not from this package's
             // operations.
-            Console.WriteLine(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), total, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed.ToString()));
+            Console.WriteLine(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), totalUploads, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed.ToString()));
         }
     }
 }
