@@ -177,7 +177,7 @@ namespace Provsioning
                     }
                     else
                     {
-                        Console.WriteLine(string.Format(@"sp-fenvevan> Skipping FileSync operations (/skipUpload)"));
+                        Console.WriteLine("sp-fenvevan> Skipping FileSync operations (/skipUpload)");
                     }
 
                     if (!skipInject)
@@ -186,7 +186,7 @@ namespace Provsioning
                     }
                     else
                     {
-                        Console.WriteLine(string.Format(@"sp-fenvevan> Skipping CustomAction operations (/skipInject)"));
+                        Console.WriteLine("sp-fenvevan> Skipping CustomAction operations (/skipInject)");
 
                     }
 
@@ -250,7 +250,7 @@ namespace Provsioning
             // The label reads "Deploy" for every non-preview run, including uninstall. The query
             // count comes from a static total on SharePointManager, not from this package's
             // operations.
-            Console.WriteLine(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), totalUploads, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed.ToString()));
+            Console.WriteLine(string.Format(@"sp-fenvevan> ========== {0} completed after {6}. {1} files uploaded, {2} files deleted, {3} injections, {4} removed injections - {5} queries executed ==========", (preview ? "Preview" : "Deploy"), totalUploads, totalDel, totalInj, totalRemoveInj, SharePointManager.GetTotalQueries(), sw.Elapsed));
         }
     }
 }

@@ -308,7 +308,7 @@ namespace SP.Fenvevan.Cmd
                     if (!skipInject)
                         mgr.InjectFiles(force, preview);
                     else
-                        logger.Info($"Skipping CustomAction operations (/skipInject)");
+                        logger.Info("Skipping CustomAction operations (/skipInject)");
 
                     WriteOperationSummary(sw, preview, mgr.GetOperations());
                 }
@@ -358,7 +358,7 @@ namespace SP.Fenvevan.Cmd
 
             // Parts with a zero count are left out; with no operations the middle part is empty,
             // giving ". - N queries executed".
-            logger.Info($"========== {(preview?"Preview":"Operation")} completed after {sw.Elapsed.ToString()}. {String.Join(". ", opSummary)} - {SharePointManager.GetTotalQueries()} queries executed ==========");
+            logger.Info($"========== {(preview?"Preview":"Operation")} completed after {sw.Elapsed}. {String.Join(". ", opSummary)} - {SharePointManager.GetTotalQueries()} queries executed ==========");
         }
     }
 }
