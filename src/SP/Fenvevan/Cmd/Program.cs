@@ -209,14 +209,10 @@ namespace SP.Fenvevan.Cmd
             {
                 Console.WriteLine("------ Creating analysis started using " + config + "------");
 
-                Stopwatch sw = new Stopwatch();
-                sw.Start();
-
                 var mgr = new PackageManager(pc);
                 if (soothing > 0)
                     mgr.SoothingMs = soothing;
                 
-                // No summary is written after an analysis, so the stopwatch is never read.
                 mgr.CreateAnalysis(filename);
             }
 
