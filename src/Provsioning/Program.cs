@@ -158,8 +158,6 @@ namespace Provsioning
             var sett = PackageConfiguration.Load(config);
             if (sett != null)
             {
-                // The config path is put into the text before string.Format runs, so braces in a
-                // path would be read as format placeholders.
                 Console.WriteLine(string.Format(@"sp-fenvevan> ------ Deploy " + (preview ? "Preview " : "") + "started using {0} ------", config));
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
